@@ -432,6 +432,8 @@ public static class Importer {
 }
 
 // ------------------------------------------------------------------ Ablage
+public enum StoreOutcome { Stored, AlreadyStored, Duplicate, SourceMissing, SourceChanged, InsideArchive, Error }
+
 public sealed class StoreResult {
     public StoreOutcome Outcome;
     /// <summary>
@@ -445,7 +447,7 @@ public sealed class StoreResult {
 public static class Archive {
     // Legt mehrere Belege in einem Lauf ab: kopieren, dann Register sichern. Schlägt das Sichern fehl,
     // endet der Lauf; der dritte Wert ist dann die Nummer des betroffenen Belegs, sonst 0.
-    internal static (int, int, int) StoreBatch(IEnumerable<Beleg> items,
+    internal static (int Stored, int Failed, int FirstUnsavedNumber) StoreBatch(IEnumerable<Beleg> items,
             Func<Beleg, StoreResult> copy, Func<bool> saveRegister,
             Action<Beleg, StoreResult> record) {
         // A failed copy is recorded and counted and the batch goes on. A failed save stops it
@@ -553,8 +555,8 @@ public static class Archive {
             try { File.SetLastWriteTimeUtc(dest, File.GetLastWriteTimeUtc(b.SourcePath)); } catch { }
 
             // Relative to the normalized root: root "D:\Belege" and dest "D:\Belege\Kasse\a.pdf"
-            // give "Kasse\a.pdf".
-            b.StoredRel = dest.Substring(normRoot.Length).TrimStart('\\');
+            // give "Kasse\a.pdf", with the platform's separator.
+            b.StoredRel = dest.Substring(normRoot.Length).TrimStart(System.IO.Path.DirectorySeparatorChar);
             // The entry changes only after the file is in place; the register is not saved here.
             b.Status = BelegStatus.Abgelegt;
             b.StoredAtUtc = nowUtc;
@@ -631,7 +633,7 @@ public static class Archive {
             // If the move fails, StoredRel stays as it was and the catch reports an error; the
             // register is not saved here.
             File.Move(cur, dest);
-            b.StoredRel = dest.Substring(normRoot.Length).TrimStart('\\');
+            b.StoredRel = dest.Substring(normRoot.Length).TrimStart(System.IO.Path.DirectorySeparatorChar);
             r.Outcome = StoreOutcome.Stored; r.FullPath = dest; r.Message = "Umbenannt: " + b.StoredRel;
         } catch (Exception ex) { r.Outcome = StoreOutcome.Error; r.Message = ex.Message; }
         return r;
@@ -650,6 +652,45 @@ public sealed class CsvOptions {
     /// </summary>
     public bool IncludeUnstored = true;
     public bool IncludeUndated = true;
+}
+
+public static class Csv {
+    /// <summary>
+    /// The receipts an export takes, in number order. A receipt without a date is taken only with
+    /// IncludeUndated, whatever the bounds.
+    /// </summary>
+    public static List<Beleg> Select(IEnumerable<Beleg> items, CsvOptions o) {
+        return items.Where(b => o.IncludeUnstored || b.Status == BelegStatus.Abgelegt)
+            .Where(b => b.Date == null ? o.IncludeUndated
+                : (o.From == null || b.Date.Value.Date >= o.From.Value.Date) && (o.To == null || b.Date.Value.Date <= o.To.Value.Date))
+            .OrderBy(b => b.No).ToList();
+    }
+
+    /// <summary>
+    /// Semicolon-separated, UTF-8 with BOM, German decimal comma and TT.MM.JJJJ dates, one header
+    /// row; returns the number of receipt rows.
+    /// </summary>
+    public static int Write(string path, IEnumerable<Beleg> items, CsvOptions o) {
+        var rows = Select(items, o);
+        var sb = new StringBuilder();
+        Action<string[]> line = cells => sb.Append(string.Join(";", cells.Select(Quote))).Append("\r\n");
+        line(new[] { "Nr", "Belegdatum", "Händler", "Rechnungsnummer", "Brutto", "MwSt-Satz", "MwSt-Betrag", "Netto",
+            "Währung", "Kategorie", "Notiz", "Status", "Ablagedatei", "Originaldatei", "SHA-256" });
+        foreach (var b in rows)
+            line(new[] { b.No.ToString("00000", Fmt.Inv), b.Date == null ? "" : Fmt.DateDe(b.Date.Value), b.Merchant, b.InvoiceNo,
+                Money(b.Gross), b.RatesText, Money(b.VatTotal), Money(b.Net), b.Currency, b.Category, b.Note,
+                b.Status == BelegStatus.Abgelegt ? "abgelegt" : "nicht abgelegt", b.StoredRel, b.SourceName, b.Sha256 });
+        File.WriteAllText(path, sb.ToString(), new UTF8Encoding(true));
+        return rows.Count;
+    }
+
+    static string Money(decimal? v) { return v == null ? "" : Fmt.Money(v.Value); }
+
+    /// <summary>Quotes a field that holds a semicolon, a quote or a line break; quotes inside are doubled.</summary>
+    static string Quote(string s) {
+        s = s ?? "";
+        return s.IndexOfAny(new[] { ';', '"', '\r', '\n' }) >= 0 ? "\"" + s.Replace("\"", "\"\"") + "\"" : s;
+    }
 }
 
 }

@@ -16,6 +16,12 @@ using System.Text.RegularExpressions;
 
 namespace LorviRia
 {
+    /// <summary>Die Texte der Eingabefelder, so wie MainForm.ReadFields sie liest.</summary>
+    public sealed class EditInput
+    {
+        public string Date, Gross, Rates, VatAmount, Merchant, InvoiceNo, Category, Note, Currency;
+    }
+
     /// <summary>
     /// Validierung und Anwendung manueller Korrekturen an Belegdaten sowie das Korrekturprotokoll.
     /// </summary>

@@ -27,6 +27,14 @@ namespace LorviRia
         public string Message = ""; // bei Fehlschlag der Grund
     }
 
+    /// <summary>Texterkennung, wie Importer sie aufruft (WinOcr).</summary>
+    public interface IOcr
+    {
+        bool Available { get; }
+        string Status { get; }
+        OcrOutcome Recognize(string path, Func<bool> cancel);
+    }
+
     public static class Files
     {
         /// <summary>
@@ -94,21 +102,24 @@ namespace LorviRia
         {
             string c = Norm(child), p = Norm(parent);
             if (string.Equals(c, p, StringComparison.OrdinalIgnoreCase)) return true;
-            // The appended backslash stops sibling prefixes such as "C:\Belege2" from counting as
+            // The appended separator stops sibling prefixes such as "C:\Belege2" from counting as
             // inside "C:\Belege". Trimming first keeps a root like "C:\" from turning into "C:\\".
-            return c.StartsWith(p.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase);
+            char sep = Path.DirectorySeparatorChar;
+            return c.StartsWith(p.TrimEnd(sep) + sep, StringComparison.OrdinalIgnoreCase);
         }
 
-        /// <summary>Relativer Pfad ohne Laufwerksmarke, ohne fuehrenden Trenner, ohne Schraegstriche
-        /// und ohne leere, "."- oder ".."-Abschnitte.</summary>
+        /// <summary>Relativer Pfad ohne Laufwerksmarke, ohne fuehrenden Trenner, ohne den fremden
+        /// Trenner (unter Windows den Schraegstrich) und ohne leere, "."- oder ".."-Abschnitte.</summary>
         public static bool IsSafeRelative(string rel)
         {
             if (string.IsNullOrEmpty(rel)) return false;
-            // Rejecting every colon excludes drive letters anywhere in the path. Rejecting forward
-            // slashes means only backslash needs to be treated as a separator below.
-            if (rel.IndexOf(':') >= 0 || rel.IndexOf('/') >= 0) return false;
-            if (rel[0] == '\\') return false; // UNC oder wurzelrelativ
-            foreach (string seg in rel.Split('\\'))
+            // Rejecting every colon excludes drive letters anywhere in the path. Rejecting the
+            // other separator ('/' on Windows) means only the platform's separator needs to be
+            // treated as one below.
+            char sep = Path.DirectorySeparatorChar, alt = Path.AltDirectorySeparatorChar;
+            if (rel.IndexOf(':') >= 0 || (alt != sep && rel.IndexOf(alt) >= 0)) return false;
+            if (rel[0] == sep) return false; // UNC oder wurzelrelativ
+            foreach (string seg in rel.Split(sep))
                 if (seg.Length == 0 || seg == "." || seg == "..") return false;
             return true;
         }

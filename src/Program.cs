@@ -4,6 +4,11 @@ using System.Windows.Forms;
 
 namespace LorviRia
 {
+    public static class Info
+    {
+        public const string Version = "1.1.1";
+    }
+
     static class Program
     {
         /// <summary>
