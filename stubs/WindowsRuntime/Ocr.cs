@@ -85,8 +85,10 @@ namespace Windows.Media.Ocr
                 {
                     string png = Path.Combine(dir, "bild.png");
                     bitmap.Bitmap.Save(png, ImageFormat.Png);
+                    // Lines are read across only, as the Windows engine does; turned text is
+                    // left to the caller's rotations.
                     string tsv, error;
-                    if (Tool.Run("tesseract", new[] { png, "stdout", "-l", RecognizerLanguage.Code, "tsv" }, out tsv, out error) != 0)
+                    if (Tool.Run("tesseract", new[] { png, "stdout", "-l", RecognizerLanguage.Code, "-c", "textord_tabfind_vertical_text=0", "tsv" }, out tsv, out error) != 0)
                         throw new InvalidOperationException("Texterkennung fehlgeschlagen: " + error.Trim());
                     return new OcrResult { Lines = ParseTsv(tsv) };
                 }
