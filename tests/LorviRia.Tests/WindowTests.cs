@@ -168,7 +168,7 @@ namespace LorviRia.Tests
                     recurse.Checked = false;
                     Call(f, "StartImport", new object[] { new[] { folder } });
                     Until(() => !Get<bool>(f, "busy"));
-                    Assert.Equal(1, Get<ListView>(f, "list").Items.Count);
+                    Assert.Single(Get<ListView>(f, "list").Items);
 
                     recurse.Checked = true;
                     Call(f, "StartImport", new object[] { new[] { folder } });
@@ -211,7 +211,7 @@ namespace LorviRia.Tests
                 Assert.False(Config.Load(Config.DefaultPath).Recurse);
                 using (var again = Open())
                 {
-                    Assert.Equal(1, Get<ListView>(again, "list").Items.Count);
+                    Assert.Single(Get<ListView>(again, "list").Items);
                     Assert.False(Get<CheckBox>(again, "chkRecurse").Checked);
                     Assert.Equal(root, Text(again, "txtRoot"));
                 }
