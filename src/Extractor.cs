@@ -73,8 +73,6 @@ namespace LorviRia
         }
 
         static readonly Regex KwTotal = Txt.Kw("summe", "gesamt", "total", "betrag", "zu zahlen", "gesamtbetrag", "bar", "brutto");
-        static readonly Regex KwVat = Txt.Kw("mwst", "ust", "vat", "steuer", "umsatzsteuer", "mehrwertsteuer");
-        static readonly Regex RxRate = new Regex(@"(?<![\d.,])\d{1,2}(?:[.,]\d{1,2})?\s?%", RegexOptions.CultureInvariant);
 
         /// <summary>One point each for a plausible date, an amount, a total keyword, and a VAT rate
         /// or keyword: 0 to 4.</summary>
@@ -87,7 +85,7 @@ namespace LorviRia
             if (Dates.Find(lines, now).Count > 0) score++;
             if (Amounts.Find(lines).Count > 0) score++;
             if (KwTotal.IsMatch(norm)) score++;
-            if (RxRate.IsMatch(text) || KwVat.IsMatch(norm)) score++;
+            if (Money.RxRate.IsMatch(text) || Money.KwVat.IsMatch(norm)) score++;
             return score;
         }
     }

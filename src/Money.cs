@@ -8,8 +8,8 @@ namespace LorviRia
     public static class Money
     {
         static readonly decimal[] Rates = { 19, 7, 16, 5, 0 };
-        static readonly Regex RxRate = new Regex(@"(?<![\d.,])(?<r>\d{1,2}(?:[.,]\d{1,2})?)\s?%", RegexOptions.CultureInvariant);
-        static readonly Regex KwVat = Txt.Kw("mwst", "ust", "vat", "steuer", "umsatzsteuer", "mehrwertsteuer", "mw st", "m w st");
+        internal static readonly Regex RxRate = new Regex(@"(?<![\d.,])(?<r>\d{1,2}(?:[.,]\d{1,2})?)\s?%", RegexOptions.CultureInvariant);
+        internal static readonly Regex KwVat = Txt.Kw("mwst", "ust", "vat", "steuer", "umsatzsteuer", "mehrwertsteuer", "mw st", "m w st");
         static readonly Regex KwNetKw = Txt.Kw("netto", "nettobetrag", "nettosumme", "summe netto", "gesamt netto", "netto gesamt", "net");
         static readonly Regex KwSmall = Txt.Kw("kleinunternehmer", "kleinunternehmerregelung", "steuerfrei", "umsatzsteuerbefreit");
         static readonly Regex RxPar19 = new Regex(@"§\s?19\s?ustg|keine\s+umsatzsteuer|nicht\s+umsatzsteuerpflichtig|ohne\s+ausweis\s+(?:der\s+)?umsatzsteuer", RegexOptions.CultureInvariant);
