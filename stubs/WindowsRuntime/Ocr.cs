@@ -85,10 +85,11 @@ namespace Windows.Media.Ocr
                 {
                     string png = Path.Combine(dir, "bild.png");
                     bitmap.Bitmap.Save(png, ImageFormat.Png);
-                    // Lines are read across only, as the Windows engine does; turned text is
-                    // left to the caller's rotations.
+                    // Lines are read across only and whole, as the Windows engine does: the page
+                    // is one column of lines (psm 4), so wide gaps don't split a line into
+                    // blocks; turned text is left to the caller's rotations.
                     string tsv, error;
-                    if (Tool.Run("tesseract", new[] { png, "stdout", "-l", RecognizerLanguage.Code, "-c", "textord_tabfind_vertical_text=0", "tsv" }, out tsv, out error) != 0)
+                    if (Tool.Run("tesseract", new[] { png, "stdout", "-l", RecognizerLanguage.Code, "--psm", "4", "-c", "textord_tabfind_vertical_text=0", "tsv" }, out tsv, out error) != 0)
                         throw new InvalidOperationException("Texterkennung fehlgeschlagen: " + error.Trim());
                     return new OcrResult { Lines = ParseTsv(tsv) };
                 }
