@@ -420,7 +420,7 @@ namespace LorviRia
         /// Lookup is by full SHA-256, compared as the exact stored lowercase hex string.
         /// </summary>
         public Beleg ByHash(string sha) { lock (Sync) return Items.FirstOrDefault(b => b.Sha256 == sha); }
-        public Beleg ById(string id)    { return Items.FirstOrDefault(b => b.Id == id); }
+        public Beleg ById(string id)    { lock (Sync) return Items.FirstOrDefault(b => b.Id == id); }
 
         public bool TryAdd(Beleg b, out Beleg existing)
         {

@@ -622,9 +622,11 @@ public static class Archive {
             int maxFile = 250 - targetDir.Length - 1 - ext.Length - 7;
             if (maxFile < 12) { r.Outcome = StoreOutcome.Error; r.Message = "Der Ablagepfad ist zu lang."; return r; }
             if (fileName.Length > maxFile) fileName = fileName.Substring(0, maxFile).Trim(new char[] { '_', '.', ' ', '-' });
-            // Normalized paths are compared ignoring case; if they match, nothing moves and the
-            // result still counts as Stored.
-            if (string.Equals(Files.Norm(System.IO.Path.Combine(targetDir, fileName + ext)), Files.Norm(cur), StringComparison.OrdinalIgnoreCase)) {
+            // Normalized paths are compared ignoring case, without the numbered suffix that filing
+            // may have added to the current name; if they match, nothing moves and the result
+            // still counts as Stored.
+            var curPlain = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(cur), System.Text.RegularExpressions.Regex.Replace(System.IO.Path.GetFileNameWithoutExtension(cur), @" \(\d+\)$", "") + System.IO.Path.GetExtension(cur));
+            if (string.Equals(Files.Norm(System.IO.Path.Combine(targetDir, fileName + ext)), Files.Norm(curPlain), StringComparison.OrdinalIgnoreCase)) {
                 r.Outcome = StoreOutcome.Stored; r.FullPath = cur; r.Message = "Name unverändert."; return r;
             }
             Directory.CreateDirectory(targetDir);

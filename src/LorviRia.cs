@@ -111,7 +111,7 @@ namespace LorviRia
         // Deutsche und englische Schreibweise. "1 530,75" und "1.530,75" und "1530.75" und "19,00".
         // Wichtig: ".53" darf nicht als 53 gelesen werden, "9.30" muss 9,30 bleiben.
         private static readonly Regex Rx = new Regex(
-            @"(?<![\d])(?<![\d][.,])(?<neg>-\s?)?(?<n>\d{1,3}(?:[.\u00A0\u202F']\d{3})+[,.]\d{2}|\d+[,.]\d{2})(?![\d])(?![.,]\d)(?!\s?%)",
+            @"(?<![\d])(?<![\d][.,])(?<neg>-\s?)?(?<n>\d{1,3}(?:[. \u00A0\u202F']\d{3})+[,.]\d{2}|\d+[,.]\d{2})(?![\d])(?![.,]\d)(?!\s?%)",
             RegexOptions.CultureInvariant);
 
         /// <summary>

@@ -137,10 +137,11 @@ namespace LorviRia
                     e.Cancel = true;
                     return;
                 }
-                // Signals the running import loop to stop; the pending edit and the config are
-                // then saved. Errors are swallowed so closing cannot fail.
+                // Signals the running import loop to stop; the pending edit, the register and the
+                // config are then saved. Errors are swallowed so closing cannot fail.
                 if (cts != null) cts.Cancel();
                 try { SaveCurrentIfDirty(); } catch { }
+                try { if (reg.Items.Count > 0) reg.Save(); } catch { }
                 try { cfg.Root = root; cfg.Save(cfgPath); } catch { }
             };
         }
@@ -851,7 +852,7 @@ namespace LorviRia
             // the user.
             SaveRegister();
             if (refresh) { RefreshList(current.Id); ShowBelegKeepFields(); }
-            else RefreshList(current.Id);
+            else RefreshList();
             UpdateButtons();
             return true;
         }

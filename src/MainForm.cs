@@ -1247,9 +1247,10 @@ namespace LorviRia
             if (changes.Count > 0) Log("Beleg " + current.No.ToString("00000") + ": " + string.Join(", ", changes.Select(c => c.Field)) + " geändert (protokolliert).");
             SaveRegister();
             // With refresh the fields are reloaded from current, so the user sees the values as
-            // Editor stored them and dirty is reset by ShowBeleg.
+            // Editor stored them and dirty is reset by ShowBeleg. Without it the rows the user has
+            // just selected stay selected.
             if (refresh) { RefreshList(current.Id); ShowBelegKeepFields(); }
-            else RefreshList(current.Id);
+            else RefreshList();
             UpdateButtons();
             return true;
         }

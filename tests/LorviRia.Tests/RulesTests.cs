@@ -56,7 +56,8 @@ namespace LorviRia.Tests
             Assert.Equal("CHF", r.Currency);
             Assert.Equal(45m, r.Gross);
 
-            var en = Extractor.Extract("Invoice No. INV-88\nTotal 10,00 EUR\n", Now);
+            var en = Extractor.Extract("Invoice No. INV-88\nTotal 1 530,75 EUR\n", Now);
+            Assert.Equal(1530.75m, en.Gross);
             Assert.Equal("INV-88", en.InvoiceNo);
             Assert.Equal("EUR", en.Currency);
             Assert.Equal("", en.Merchant);
@@ -187,7 +188,7 @@ namespace LorviRia.Tests
         }
 
         [Fact]
-        public void ArchiveStore_RefusesAChangedOriginalAndASecondCopy()
+        public void ArchiveStore_RefusesAChangedOriginalAndASecondCopy_RenameKeepsANumberedName()
         {
             var root = Path.Combine(dir, "A");
             var src = Path.Combine(dir, "bon.png");
@@ -208,6 +209,15 @@ namespace LorviRia.Tests
             var r = Archive.Store(second, root, new Config().Scheme, reg, Now);
             Assert.Equal(StoreOutcome.SourceChanged, r.Outcome);
             Assert.Equal("kein-Datum" + Path.DirectorySeparatorChar + "kein-Datum_M_kein-Betrag.png", first.StoredRel);
+
+            // Same values as the first: filed under a numbered name, which a rename keeps.
+            var third = new Beleg { SourcePath = src, Sha256 = Files.Sha256(src, null), Merchant = "M" };
+            reg.TryAdd(third, out existing);
+            Assert.Equal(StoreOutcome.Stored, Archive.Store(third, root, new Config().Scheme, reg, Now).Outcome);
+            var numbered = third.StoredRel;
+            Assert.EndsWith("kein-Datum_M_kein-Betrag (2).png", numbered);
+            Assert.Equal("Name unverändert.", Archive.Rename(third, root, new Config().Scheme).Message);
+            Assert.Equal(numbered, third.StoredRel);
         }
     }
 }

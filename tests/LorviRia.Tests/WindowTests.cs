@@ -119,7 +119,11 @@ namespace LorviRia.Tests
                     Assert.Contains("Erkennungssicherheit", Text(f, "lblHints"));
                     Assert.NotNull(Get<PictureBox>(f, "pic").Image);
 
+                    // A valid edit is applied on leaving the receipt, and the new selection stays.
+                    Get<TextBox>(f, "fMerchant").Text = "Bäckerei Schulze";
                     Select(f, 1);
+                    Assert.Equal("Bäckerei Schulze", Get<Register>(f, "reg").Items[0].Merchant);
+                    Assert.Equal(new[] { 1 }, Get<ListView>(f, "list").SelectedIndices.Cast<int>());
                     Assert.Equal("RE-2026-0815", Text(f, "fInvoice"));
                     Assert.NotNull(Get<PictureBox>(f, "pic").Image);
                 }
