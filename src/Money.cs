@@ -10,27 +10,27 @@ namespace LorviRia
         static readonly decimal[] Rates = { 19, 7, 16, 5, 0 };
         internal static readonly Regex RxRate = new Regex(@"(?<![\d.,])(?<r>\d{1,2}(?:[.,]\d{1,2})?)\s?%", RegexOptions.CultureInvariant);
         internal static readonly Regex KwVat = Txt.Kw("mwst", "ust", "vat", "steuer", "umsatzsteuer", "mehrwertsteuer", "mw st", "m w st");
-        static readonly Regex KwNetKw = Txt.Kw("netto", "nettobetrag", "nettosumme", "summe netto", "gesamt netto", "netto gesamt", "net");
+        static readonly Regex KwNetLabel = Txt.Kw("netto", "nettobetrag", "nettosumme", "summe netto", "gesamt netto", "netto gesamt", "net");
         static readonly Regex KwSmall = Txt.Kw("kleinunternehmer", "kleinunternehmerregelung", "steuerfrei", "umsatzsteuerbefreit");
         static readonly Regex RxPar19 = new Regex(@"§\s?19\s?ustg|keine\s+umsatzsteuer|nicht\s+umsatzsteuerpflichtig|ohne\s+ausweis\s+(?:der\s+)?umsatzsteuer", RegexOptions.CultureInvariant);
         static readonly Regex KwReverse = new Regex(@"reverse\s?charge|steuerschuldnerschaft|innergemeinschaftlich", RegexOptions.CultureInvariant);
 
-        static readonly Regex G12 = Txt.Kw("zu zahlen", "zu zahlender betrag", "zahlbetrag", "zahlungsbetrag", "rechnungsbetrag",
+        static readonly Regex KwPayable = Txt.Kw("zu zahlen", "zu zahlender betrag", "zahlbetrag", "zahlungsbetrag", "rechnungsbetrag",
             "endbetrag", "gesamtbetrag", "gesamtsumme", "endsumme", "rechnungssumme", "amount due", "total due",
             "offener betrag", "fuer sie zu zahlen");
-        static readonly Regex G10 = Txt.Kw("brutto", "bruttobetrag", "summe brutto", "gesamt brutto", "bruttosumme");
-        static readonly Regex G8 = Txt.Kw("summe", "gesamt", "total", "umsatz", "zusammen");
-        static readonly Regex G3 = Txt.Kw("betrag");
-        static readonly Regex G4 = Txt.Kw("bar", "ec-karte", "ec karte", "ec", "girocard", "karte", "visa",
+        static readonly Regex KwGross = Txt.Kw("brutto", "bruttobetrag", "summe brutto", "gesamt brutto", "bruttosumme");
+        static readonly Regex KwSum = Txt.Kw("summe", "gesamt", "total", "umsatz", "zusammen");
+        static readonly Regex KwAmount = Txt.Kw("betrag");
+        static readonly Regex KwPayment = Txt.Kw("bar", "ec-karte", "ec karte", "ec", "girocard", "karte", "visa",
             "mastercard", "kartenzahlung", "bezahlt", "paid", "kreditkarte", "maestro", "paypal");
 
-        static readonly Regex N10 = Txt.Kw("zwischensumme", "zwischensummen", "teilsumme", "subtotal");
-        static readonly Regex N8a = Txt.Kw("netto", "nettobetrag", "nettosumme", "net");
-        static readonly Regex N8b = Txt.Kw("mwst", "ust", "umsatzsteuer", "mehrwertsteuer", "steuer", "vat", "mw st");
-        static readonly Regex N6 = Txt.Kw("rabatt", "skonto", "anzahlung", "gutschein", "bonus", "treuepunkte", "punkte", "pfand");
-        static readonly Regex N12 = Txt.Kw("rueckgeld", "wechselgeld", "zurueck", "change");
-        static readonly Regex N10b = Txt.Kw("gegeben", "erhalten", "gezahlt von", "kunde zahlt");
-        static readonly Regex N4 = Txt.Kw("einzelpreis", "e-preis", "epreis", "stueck", "stk", "menge", "preis je", "preis pro", "x");
+        static readonly Regex KwSubtotal = Txt.Kw("zwischensumme", "zwischensummen", "teilsumme", "subtotal");
+        static readonly Regex KwNet = Txt.Kw("netto", "nettobetrag", "nettosumme", "net");
+        static readonly Regex KwTax = Txt.Kw("mwst", "ust", "umsatzsteuer", "mehrwertsteuer", "steuer", "vat", "mw st");
+        static readonly Regex KwDeduction = Txt.Kw("rabatt", "skonto", "anzahlung", "gutschein", "bonus", "treuepunkte", "punkte", "pfand");
+        static readonly Regex KwChange = Txt.Kw("rueckgeld", "wechselgeld", "zurueck", "change");
+        static readonly Regex KwTendered = Txt.Kw("gegeben", "erhalten", "gezahlt von", "kunde zahlt");
+        static readonly Regex KwUnitPrice = Txt.Kw("einzelpreis", "e-preis", "epreis", "stueck", "stk", "menge", "preis je", "preis pro", "x");
 
         static bool Close(decimal a, decimal b, decimal tol) => Math.Abs(a - b) <= tol;
         static decimal Round2(decimal v) => Math.Round(v, 2, MidpointRounding.AwayFromZero);
@@ -140,7 +140,7 @@ namespace LorviRia
                 var nl = Txt.Norm(lines[a.Line]);
                 // The first amount on a net line is used, skipping subtotal lines and lines with a
                 // percentage, since those are VAT-row columns rather than the net total.
-                if (KwNetKw.IsMatch(nl) && !N10.IsMatch(nl) && a.Value > 0 && !RxRate.IsMatch(lines[a.Line])) return a.Value;
+                if (KwNetLabel.IsMatch(nl) && !KwSubtotal.IsMatch(nl) && a.Value > 0 && !RxRate.IsMatch(lines[a.Line])) return a.Value;
             }
             return null;
         }
@@ -171,19 +171,19 @@ namespace LorviRia
                 var a = amounts[ai];
                 var nl = Txt.Norm(lines[a.Line]);
                 double score = 0;
-                if (G12.IsMatch(nl)) score = 12;
-                else if (G10.IsMatch(nl)) score = 10;
-                else if (G8.IsMatch(nl)) score = 8;
-                else if (G3.IsMatch(nl)) score = 3;
-                if (G4.IsMatch(nl)) score = Math.Max(score, 4);
+                if (KwPayable.IsMatch(nl)) score = 12;
+                else if (KwGross.IsMatch(nl)) score = 10;
+                else if (KwSum.IsMatch(nl)) score = 8;
+                else if (KwAmount.IsMatch(nl)) score = 3;
+                if (KwPayment.IsMatch(nl)) score = Math.Max(score, 4);
                 double neg = 0;
-                if (N10.IsMatch(nl)) neg -= 10;
-                if (N8a.IsMatch(nl)) neg -= 8;
-                if (N8b.IsMatch(nl)) neg -= 8;
-                if (N6.IsMatch(nl)) neg -= 6;
-                if (N12.IsMatch(nl)) neg -= 14;
-                if (N10b.IsMatch(nl)) neg -= 10;
-                if (N4.IsMatch(nl)) neg -= 3;
+                if (KwSubtotal.IsMatch(nl)) neg -= 10;
+                if (KwNet.IsMatch(nl)) neg -= 8;
+                if (KwTax.IsMatch(nl)) neg -= 8;
+                if (KwDeduction.IsMatch(nl)) neg -= 6;
+                if (KwChange.IsMatch(nl)) neg -= 14;
+                if (KwTendered.IsMatch(nl)) neg -= 10;
+                if (KwUnitPrice.IsMatch(nl)) neg -= 3;
                 if (RxRate.IsMatch(lines[a.Line])) neg -= 4;
                 var final = score + neg;
                 // A bare amount line, at most six characters longer than the amount text, inherits
@@ -192,37 +192,37 @@ namespace LorviRia
                 if (score == 0 && a.Line > 0 && Txt.Collapse(lines[a.Line]).Length <= a.Text.Length + 6)
                 {
                     var prev = Txt.Norm(lines[a.Line - 1]);
-                    double ps = G12.IsMatch(prev) ? 12 : G10.IsMatch(prev) ? 10 : G8.IsMatch(prev) ? 8 : 0;
-                    if (ps > 0 && !N10.IsMatch(prev) && !N8a.IsMatch(prev) && !N8b.IsMatch(prev)) final = ps - 2;
+                    double ps = KwPayable.IsMatch(prev) ? 12 : KwGross.IsMatch(prev) ? 10 : KwSum.IsMatch(prev) ? 8 : 0;
+                    if (ps > 0 && !KwSubtotal.IsMatch(prev) && !KwNet.IsMatch(prev) && !KwTax.IsMatch(prev)) final = ps - 2;
                 }
                 scored.Add(Tuple.Create(a, final));
             }
-            var scoredFiltered = new List<Tuple<Amounts.Hit, double>>();
+            var adjusted = new List<Tuple<Amounts.Hit, double>>();
             var amtCnt = new Dictionary<decimal, int>();
             foreach (var s in scored) { int c = 0; amtCnt.TryGetValue(s.Item1.Value, out c); amtCnt[s.Item1.Value] = c + 1; }
             foreach (var s in scored)
             {
-                double adj2 = s.Item2;
-                decimal amt2 = s.Item1.Value;
-                int cnt = amtCnt[amt2] - 1;
+                double adjustedScore = s.Item2;
+                decimal amount = s.Item1.Value;
+                int cnt = amtCnt[amount] - 1;
                 // An amount printed up to three times gains up to 3.0, since totals tend to repeat
                 // (sum, paid, card slip).
-                adj2 += Math.Min(cnt, 2) * 1.5;
+                adjustedScore += Math.Min(cnt, 2) * 1.5;
                 foreach (var vat in r.Vat)
-                    if (vat.Amount != null && vat.Rate > 0 && Close(vat.Amount.Value, amt2 * vat.Rate / (100 + vat.Rate), 0.03m) && amt2 > vat.Amount.Value)
-                    { adj2 += 6; break; }
+                    if (vat.Amount != null && vat.Rate > 0 && Close(vat.Amount.Value, amount * vat.Rate / (100 + vat.Rate), 0.03m) && amount > vat.Amount.Value)
+                    { adjustedScore += 6; break; }
                 // Bonus when net plus total VAT lands within two cents of this amount, for example
                 // 100,00 + 19,00 = 119,00.
-                if (net != null && r.Vat.Count > 0 && r.VatTotal != null && Close(net.Value + r.VatTotal.Value, amt2, 0.02m))
-                    adj2 += 6;
+                if (net != null && r.Vat.Count > 0 && r.VatTotal != null && Close(net.Value + r.VatTotal.Value, amount, 0.02m))
+                    adjustedScore += 6;
                 foreach (var o in orphanVat)
-                    if (amt2 > o && (Close(o, Round2(amt2 * 19m / 119m), 0.03m) || Close(o, Round2(amt2 * 7m / 107m), 0.03m)))
-                    { adj2 += 5; break; }
-                scoredFiltered.Add(Tuple.Create(s.Item1, adj2));
+                    if (amount > o && (Close(o, Round2(amount * 19m / 119m), 0.03m) || Close(o, Round2(amount * 7m / 107m), 0.03m)))
+                    { adjustedScore += 5; break; }
+                adjusted.Add(Tuple.Create(s.Item1, adjustedScore));
             }
             // Scores of -6 or below are dropped, so a line hit only by a -3 or -4 penalty stays
             // eligible, but subtotal, change or net lines drop out. Zero amounts never qualify.
-            var keep = scoredFiltered.Where(t => t.Item2 > -6.0 && t.Item1.Value != 0).ToList();
+            var keep = adjusted.Where(t => t.Item2 > -6.0 && t.Item1.Value != 0).ToList();
             Amounts.Hit chosen = null;
             double chosenScore = 0;
             if (keep.Count > 0)
@@ -239,7 +239,7 @@ namespace LorviRia
                     chosenScore = 0;
                 }
             }
-            else { chosen = scoredFiltered.OrderByDescending(t => Math.Abs(t.Item1.Value)).First().Item1; chosenScore = -1; }
+            else { chosen = adjusted.OrderByDescending(t => Math.Abs(t.Item1.Value)).First().Item1; chosenScore = -1; }
             r.Gross = chosen.Value;
             // Thresholds follow the keyword tiers. 10 and up means a brutto or payable keyword, 4
             // to 9 means a generic sum or payment word, and below that it is low.
@@ -259,7 +259,7 @@ namespace LorviRia
             for (int i = 0; i < lines.Length; i++)
             {
                 var nl = Txt.Norm(lines[i]);
-                if (!KwVat.IsMatch(nl) || NotVatLine.IsMatch(nl) || RxRate.IsMatch(lines[i]) || KwNetKw.IsMatch(nl)) continue;
+                if (!KwVat.IsMatch(nl) || NotVatLine.IsMatch(nl) || RxRate.IsMatch(lines[i]) || KwNetLabel.IsMatch(nl)) continue;
                 var cand = byLine[i].Where(a => a.Value > 0).ToList();
                 // Only lines with exactly one positive amount qualify, so the number is
                 // unambiguous.
