@@ -112,12 +112,12 @@ public sealed class Register {
             return reg;
         }
         // Hold the result of the last read attempt, which decides the branch taken after the loop.
-        string heavyError = null; bool heavyIo = false;
+        string mainError = null; bool mainIo = false;
         for (int attempt = 0; ; attempt++) {
             // A new Register for every attempt, so entries half-read by a failed attempt are not
             // carried over.
             reg = new Register { Path = path };
-            if (TryRead(path, reg, out heavyError, out heavyIo)) {
+            if (TryRead(path, reg, out mainError, out mainIo)) {
                 if (reg.Dropped > 0) warning = reg.Dropped +
                     " Eintrag/Einträge der Belegliste ohne Prüfsumme wurden nicht geladen und "
                     + "gehen beim nächsten Speichern verloren. Die Datei BelegBox-Register.xml.bak " +
@@ -126,20 +126,20 @@ public sealed class Register {
             }
             // Only lock or access errors are retried: attempts 0 to 5 give six reads with at most
             // five pauses of 150 ms.
-            if (!heavyIo || attempt >= 5) break;
+            if (!mainIo || attempt >= 5) break;
             Thread.Sleep(150);
         }
-        if (heavyIo) {
+        if (mainIo) {
             // Temporärer Lesefehler: die Datei bleibt unverändert liegen. Speichern wird verweigert,
             // bis die Datei wieder einlesbar ist.
             warning = "Die Belegliste konnte nicht gelesen werden ("
-                + heavyError + "). Sie ist wahrscheinlich nur vorübergehend gesperrt "
+                + mainError + "). Sie ist wahrscheinlich nur vorübergehend gesperrt "
                 + "(OneDrive, Virenscanner oder ein zweites Fenster). Es wird nichts gespeichert, damit "
                 + "nichts überschrieben wird. Nächster Schritt: Ablageordner erneut wählen oder "
                 + "BelegBox neu starten.";
             // LoadError set makes CanSave false and Save throw, so the unreadable file cannot be
             // replaced.
-            return new Register { Path = path, LoadError = heavyError };
+            return new Register { Path = path, LoadError = mainError };
         }
         // Nicht-sperrbarer Fehler an der Hauptdatei. Die Hauptdatei wird nur kopiert, nicht umbenannt
         // (die Sicherung kann selbst gerade gesperrt, aber gültig sein).
@@ -161,13 +161,11 @@ public sealed class Register {
                 Thread.Sleep(150);
             }
         }
-        // Same path as bakPath.
-        var nextBak = path + ".bak";
         // True only if the last read of the .bak file failed with a lock or access error.
         if (bakIo) {
             // Sicherung ist nur vorübergehend gesperrt, die Hauptdatei ist unlesbar: Speichern wird
             // verweigert, damit die Sicherung nicht überschrieben wird.
-            warning = "Die Belegliste war beschädigt (" + heavyError + ") und die Sicherungsdatei "
+            warning = "Die Belegliste war beschädigt (" + mainError + ") und die Sicherungsdatei "
                 + "ist gerade nicht lesbar (" + bakError + "). Es wird nichts gespeichert, "
                 + "damit die Sicherung nicht überschrieben wird. Nächster Schritt: "
                 + "Ablageordner erneut wählen oder BelegBox neu starten.";
@@ -175,16 +173,16 @@ public sealed class Register {
         }
         // The file exists and no error was recorded, so the backup was read. Its register carries
         // the main path, so the next Save writes to the main file.
-        if (File.Exists(nextBak) && bakError == null) {
-            warning = "Die Belegliste war beschädigt (" + heavyError + "). Es wurde die Sicherungsdatei "
-                + System.IO.Path.GetFileName(nextBak) + " geladen"
+        if (File.Exists(bakPath) && bakError == null) {
+            warning = "Die Belegliste war beschädigt (" + mainError + "). Es wurde die Sicherungsdatei "
+                + System.IO.Path.GetFileName(bakPath) + " geladen"
                 + (corrupted != null ? "; die beschädigte Datei liegt unter " + corrupted : "") +
                 ". Änderungen seit der letzten Sicherung können fehlen.";
             return bak;
         }
         // Reached when the .bak file is missing or fails for other than lock reasons; the empty
         // list has no LoadError and can be saved.
-        warning = "Die Belegliste war beschädigt (" + heavyError
+        warning = "Die Belegliste war beschädigt (" + mainError
             + ") und es gibt keine brauchbare Sicherungsdatei. Sie beginnt leer"
             + (corrupted != null ? "; die beschädigte Datei liegt unter " + corrupted : "")
             + ". Die abgelegten Belegdateien selbst sind unberührt.";
@@ -377,7 +375,7 @@ public static class Importer {
             var fi = new FileInfo(path);
             if (fi.Length == 0) { oc.Failed = true; oc.Message = "Leere Datei: " + fi.Name; return oc; }
             // The limit is 104857600 bytes; a file of exactly that size passes.
-            if (fi.Length > 100L * 1024 * 1024) { oc.Failed = true; oc.Message = "Datei größer als 100 MB: " + fi.Name; return oc; }
+            if (fi.Length > Files.MaxBytes) { oc.Failed = true; oc.Message = "Datei größer als 100 MB: " + fi.Name; return oc; }
 
             // A cancellation that ends in OperationCanceledException is turned into the
             // "Abgebrochen." message below.

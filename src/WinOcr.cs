@@ -225,7 +225,7 @@ namespace LorviRia
             {
                 // Files over 100 MB are refused before buffering, which also keeps the length safe
                 // for the int cast below.
-                if (fs.Length > 100L * 1024 * 1024)
+                if (fs.Length > Files.MaxBytes)
                     throw new IOException("Datei größer als 100 MB.");
                 var ms = new MemoryStream((int)fs.Length);
                 fs.CopyTo(ms);
