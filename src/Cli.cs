@@ -111,7 +111,7 @@ namespace LorviRia
             if (cmdIndex < 0) cmdIndex = 0;
             string cmd = args[cmdIndex].ToLowerInvariant();
             if (cmd == "--help" || cmd == "-h" || cmd == "-?" || cmd == "/?") { Out(Texts.CliHelp); return 0; }
-            if (cmd == "--version") { Out("LorviRia 1.1.1"); return 0; }
+            if (cmd == "--version") { Out("LorviRia " + Info.Version); return 0; }
             // The message names args[0], which is the token actually tested when no known command
             // was found.
             if (Array.IndexOf(known, cmd) < 0) { Out("Unbekannte Option: " + args[0] + "\n\n" + Texts.CliHelp); return 2; }
@@ -198,10 +198,10 @@ namespace LorviRia
                         // A copy already in the register is counted as a duplicate and left out,
                         // not as an error.
                         if (oc.Existing != null) { Out(oc.Message); dup++; continue; }   // schon abgelegt
-                        Beleg id;
+                        Beleg existing;
                         // The entry is registered before the copy is stored; a clash found here is
                         // also a duplicate.
-                        if (!reg.TryAdd(oc.Beleg, out id)) { Out(Path.GetFileName(f) + ": schon erfasst"); dup++; continue; }
+                        if (!reg.TryAdd(oc.Beleg, out existing)) { Out(Path.GetFileName(f) + ": schon erfasst"); dup++; continue; }
                         // The UTC time is passed for the storage timestamp, while recognition
                         // works with local "today".
                         StoreResult sr = Archive.Store(oc.Beleg, root, scheme, reg, DateTime.UtcNow);

@@ -66,9 +66,9 @@ namespace LorviRia
             if (string.IsNullOrEmpty(s)) return "";
             var sb = new StringBuilder(s.Length + 8);
             // Lowercasing first means "Ä" is also turned into "ae".
-            foreach (var ch0 in s.ToLowerInvariant())
+            foreach (var ch in s.ToLowerInvariant())
             {
-                switch (ch0)
+                switch (ch)
                 {
                     case 'ä': sb.Append("ae"); break;
                     case 'ö': sb.Append("oe"); break;
@@ -79,7 +79,7 @@ namespace LorviRia
                     // A no-break space becomes an ordinary space, so keywords split by one still
                     // match.
                     case '\u00A0': sb.Append(' '); break;
-                    default: sb.Append(ch0); break;
+                    default: sb.Append(ch); break;
                 }
             }
             return sb.ToString();
