@@ -148,7 +148,7 @@ namespace LorviRia
 
         // ------------------------------------------------------------------ UI
 
-        private Button B(Button b, string text, string name = null)
+        private Button StyleButton(Button b, string text, string name = null)
         {
             b.Text = text;
             b.AutoSize = true;
@@ -205,8 +205,8 @@ namespace LorviRia
             txtRoot.Anchor = AnchorStyles.Left | AnchorStyles.Right;
             txtRoot.AccessibleName = "Ablageordner";
             txtRoot.Margin = new Padding(3, 5, 3, 3);
-            B(btnRoot, "Ablageordner ändern ...");
-            B(btnOpenRoot, "Ablage öffnen");
+            StyleButton(btnRoot, "Ablageordner ändern ...");
+            StyleButton(btnOpenRoot, "Ablage öffnen");
             top.Controls.Add(lblRoot, 0, 0);
             top.Controls.Add(txtRoot, 1, 0);
             top.Controls.Add(btnRoot, 2, 0);
@@ -235,19 +235,19 @@ namespace LorviRia
                 Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(8, 0, 8, 0), WrapContents = true,
                 BackColor = Theme.Bg
             };
-            B(btnAdd, "Dateien hinzufügen ...");
-            B(btnFolder, "Ordner einlesen ...");
+            StyleButton(btnAdd, "Dateien hinzufügen ...");
+            StyleButton(btnFolder, "Ordner einlesen ...");
             chkRecurse.Text = "Unterordner einbeziehen";
             chkRecurse.AutoSize = true;
             chkRecurse.Checked = cfg.Recurse;
             chkRecurse.Margin = new Padding(6, 8, 6, 3);
             chkRecurse.AccessibleName = "Unterordner einbeziehen";
-            B(btnRemove, "Aus Liste entfernen");
-            B(btnCancel, "Einlesen abbrechen");
+            StyleButton(btnRemove, "Aus Liste entfernen");
+            StyleButton(btnCancel, "Einlesen abbrechen");
             // The cancel button is visible only while busy; SetBusy toggles it.
             btnCancel.Visible = false;
-            B(btnHelp, "Hilfe");
-            B(btnGobd, "Hinweis zu GoBD");
+            StyleButton(btnHelp, "Hilfe");
+            StyleButton(btnGobd, "Hinweis zu GoBD");
             actions.Controls.AddRange(new Control[] { btnAdd, btnFolder, chkRecurse, btnRemove, btnCancel, btnHelp, btnGobd });
 
             // Fußleiste
@@ -258,10 +258,10 @@ namespace LorviRia
             };
             bottom.Paint += delegate (object s, PaintEventArgs e) { Theme.PaintGradientBackground(bottom, e); };
             var fbtns = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, WrapContents = true };
-            B(btnStoreAll, "Alle offenen ablegen");
-            B(btnVerify, "Ablage prüfen");
-            B(btnScheme, "Namensschema ...");
-            B(btnCsv, "CSV exportieren ...");
+            StyleButton(btnStoreAll, "Alle offenen ablegen");
+            StyleButton(btnVerify, "Ablage prüfen");
+            StyleButton(btnScheme, "Namensschema ...");
+            StyleButton(btnCsv, "CSV exportieren ...");
             fbtns.Controls.AddRange(new Control[] { btnStoreAll, btnVerify, btnScheme, btnCsv });
             progress.Dock = DockStyle.Fill;
             progress.Height = 14;
@@ -356,7 +356,7 @@ namespace LorviRia
             // Höhenverteilung: alle Zeilen richten sich nach ihrem Inhalt
             form.RowStyles.Clear();
             for (int i = 0; i < r + 1; i++) form.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            AddRow2(form, "N&otiz:", fNote, r++);
+            AddNoteRow(form, "N&otiz:", fNote, r++);
 
             lblHints.Dock = DockStyle.Top;
             lblHints.AutoSize = true;
@@ -367,9 +367,9 @@ namespace LorviRia
             lblHints.AccessibleName = "Hinweise zur Erkennung";
 
             var bar = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = true };
-            B(btnApply, "&Übernehmen");
-            B(btnStore, "&Ablegen (Kopie)");
-            B(btnText, "Erkannten Text anzeigen ...");
+            StyleButton(btnApply, "&Übernehmen");
+            StyleButton(btnStore, "&Ablegen (Kopie)");
+            StyleButton(btnText, "Erkannten Text anzeigen ...");
             bar.Controls.AddRange(new Control[] { btnApply, btnStore, btnText });
 
             rightPanel.Controls.Add(lblHints);
@@ -510,7 +510,7 @@ namespace LorviRia
         /// Like AddRow but without a confidence frame and without a row style. The note field is
         /// anchored left and right only.
         /// </summary>
-        private void AddRow2(TableLayoutPanel t, string label, Control c, int row)
+        private void AddNoteRow(TableLayoutPanel t, string label, Control c, int row)
         {
             var l = new Label { Text = label, AutoSize = true, Anchor = AnchorStyles.Top | AnchorStyles.Left, Margin = new Padding(3, 6, 3, 3) };
             c.Anchor = AnchorStyles.Left | AnchorStyles.Right;
@@ -529,7 +529,7 @@ namespace LorviRia
             if (InvokeRequired) { BeginInvoke(new Action<string>(Log), s); return; }
             log.AppendText(DateTime.Now.ToString("HH:mm:ss") + "  " + s + "\r\n");
         }
-        private void Info2(string s) { MessageBox.Show(this, s, "LorviRia", MessageBoxButtons.OK, MessageBoxIcon.Information); }
+        private void Inform(string s) { MessageBox.Show(this, s, "LorviRia", MessageBoxButtons.OK, MessageBoxIcon.Information); }
         private void Warn(string s) { MessageBox.Show(this, s, "LorviRia", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
         private bool Ask(string s) { return MessageBox.Show(this, s, "LorviRia", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes; }
 
@@ -936,7 +936,7 @@ namespace LorviRia
             foreach (string p in problems) Log("Übersprungen: " + p);
             if (files.Count == 0)
             {
-                Info2("Es wurden keine unterstützten Dateien gefunden.\n\nUnterstützt: JPG, PNG, BMP, TIF, GIF und PDF.");
+                Inform("Es wurden keine unterstützten Dateien gefunden.\n\nUnterstützt: JPG, PNG, BMP, TIF, GIF und PDF.");
                 return;
             }
             if (files.Count > 200 && !Ask(files.Count + " Dateien einlesen? Die Texterkennung braucht je Beleg einige Sekunden."))
@@ -1014,7 +1014,7 @@ namespace LorviRia
             // Focuses gross after import so the user can check the most important value at once.
             if (lastId != null && fGross.Enabled) fGross.Focus();
             if (!ocr.Available && added > 0)
-                Info2("Die Texterkennung ist nicht verfügbar, die Belege wurden ohne erkannte Werte erfasst.\n\n" + ocr.Status);
+                Inform("Die Texterkennung ist nicht verfügbar, die Belege wurden ohne erkannte Werte erfasst.\n\n" + ocr.Status);
         }
 
         private bool ApplyIfDirtySafe()
@@ -1163,7 +1163,7 @@ namespace LorviRia
             }
             // Nothing is written, and no file name is asked for, when the options select no
             // receipt.
-            if (Csv.Select(reg.Items, opt).Count == 0) { Info2("Mit diesen Einstellungen ist kein Beleg ausgewählt."); return; }
+            if (Csv.Select(reg.Items, opt).Count == 0) { Inform("Mit diesen Einstellungen ist kein Beleg ausgewählt."); return; }
             using (var dlg = new SaveFileDialog())
             {
                 dlg.Title = "CSV-Datei speichern";
@@ -1215,7 +1215,7 @@ namespace LorviRia
         {
             try
             {
-                if (!Directory.Exists(root)) { Info2("Der Ablageordner existiert noch nicht. Er wird angelegt, sobald Sie Belege einlesen."); return; }
+                if (!Directory.Exists(root)) { Inform("Der Ablageordner existiert noch nicht. Er wird angelegt, sobald Sie Belege einlesen."); return; }
                 Process.Start("explorer.exe", "\"" + root + "\"");
             }
             catch (Exception ex) { Warn(ex.Message); }

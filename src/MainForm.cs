@@ -253,7 +253,7 @@ namespace LorviRia
 
         // ---------- UI ----------
 
-        Button B(Button b, string text, string name = null)
+        Button StyleButton(Button b, string text, string name = null)
         {
             // Styles a button and derives its accessible name. For example, "&Dateien hinzufügen
             // ..." becomes "Dateien hinzufügen", so screen readers announce neither the mnemonic
@@ -391,8 +391,8 @@ namespace LorviRia
             txtRoot.Margin = new Padding(3, 5, 3, 3);
             txtRoot.Height = 32;
             Theme.DarkReadonly(txtRoot);
-            B(btnRoot, "Ablageordner ändern ...", null);
-            B(btnOpenRoot, "Ablage öffnen", null);
+            StyleButton(btnRoot, "Ablageordner ändern ...", null);
+            StyleButton(btnOpenRoot, "Ablage öffnen", null);
             top.Controls.Add(lblRootTitle, 0, 0);
             top.Controls.Add(txtRoot, 1, 0);
             top.Controls.Add(btnRoot, 2, 0);
@@ -428,28 +428,28 @@ namespace LorviRia
             top.SetColumnSpan(lblOcr, 3);
 
             FlowLayoutPanel actions = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(20, 4, 20, 4), WrapContents = true, BackColor = Theme.Bg };
-            B(btnAdd, "&Dateien hinzufügen ...", null);
-            B(btnFolder, "&Ordner einlesen ...", null);
+            StyleButton(btnAdd, "&Dateien hinzufügen ...", null);
+            StyleButton(btnFolder, "&Ordner einlesen ...", null);
             chkRecurse.Text = "Unterordner einbeziehen";
             chkRecurse.AutoSize = true;
             chkRecurse.Checked = cfg.Recurse;
             chkRecurse.Margin = new Padding(6, 8, 6, 3);
             chkRecurse.AccessibleName = "Unterordner einbeziehen";
-            B(btnRemove, "Aus Liste entfernen", null);
-            B(btnCancel, "Einlesen a&bbrechen", null);
+            StyleButton(btnRemove, "Aus Liste entfernen", null);
+            StyleButton(btnCancel, "Einlesen a&bbrechen", null);
             // Hidden until SetBusy(true) shows it for a running import or verification.
             btnCancel.Visible = false;
-            B(btnHelp, "&Hilfe", null);
-            B(btnGobd, "Hinweis zu GoBD", null);
+            StyleButton(btnHelp, "&Hilfe", null);
+            StyleButton(btnGobd, "Hinweis zu GoBD", null);
             actions.Controls.AddRange(new Control[] { btnAdd, btnFolder, chkRecurse, btnRemove, btnCancel, btnHelp, btnGobd });
 
             TableLayoutPanel bottom = new TableLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, ColumnCount = 1, Padding = new Padding(20, 0, 20, 8), BackColor = Theme.Bg };
             bottom.Paint += (s, e) => Theme.PaintGradientBackground(bottom, e);
             FlowLayoutPanel exportActions = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, WrapContents = true, Margin = new Padding(0, 8, 0, 4) };
-            B(btnStoreAll, "Alle offenen &ablegen", null);
-            B(btnVerify, "Ablage p&rüfen", null);
-            B(btnScheme, "&Namensschema ...", null);
-            B(btnCsv, "&CSV exportieren ...", null);
+            StyleButton(btnStoreAll, "Alle offenen &ablegen", null);
+            StyleButton(btnVerify, "Ablage p&rüfen", null);
+            StyleButton(btnScheme, "&Namensschema ...", null);
+            StyleButton(btnCsv, "&CSV exportieren ...", null);
             exportActions.Controls.AddRange(new Control[] { btnStoreAll, btnVerify, btnScheme, btnCsv });
 
             progress.Dock = DockStyle.Fill;
@@ -582,10 +582,10 @@ namespace LorviRia
             fNote.ScrollBars = ScrollBars.Vertical;
             // The styles AddRow added are dropped, and r + 1 AutoSize styles replace them. At this
             // point r is 10 (rows 0 to 9), so the eleven styles also cover the note row 10 that
-            // AddRow2 adds without a style of its own.
+            // AddNoteRow adds without a style of its own.
             form.RowStyles.Clear();
             for (int i = 0; i < r + 1; i++) form.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            AddRow2(form, "N&otiz:", fNote, r++);
+            AddNoteRow(form, "N&otiz:", fNote, r++);
 
             lblHints.Dock = DockStyle.Top;
             lblHints.AutoSize = true;
@@ -596,9 +596,9 @@ namespace LorviRia
             lblHints.AccessibleName = "Hinweise zur Erkennung";
 
             FlowLayoutPanel formActions = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = true };
-            B(btnApply, "Ü&bernehmen", null);
-            B(btnStore, "Ablegen (&Kopie)", null);
-            B(btnText, "Erkannten &Text anzeigen ...", null);
+            StyleButton(btnApply, "Ü&bernehmen", null);
+            StyleButton(btnStore, "Ablegen (&Kopie)", null);
+            StyleButton(btnText, "Erkannten &Text anzeigen ...", null);
             formActions.Controls.AddRange(new Control[] { btnApply, btnStore, btnText });
 
             // Top-docked controls added later end up higher. The visual order from the top is
@@ -756,7 +756,7 @@ namespace LorviRia
         /// Adds the note row. Unlike AddRow it adds no row style and no border frame, relying on
         /// the styles set in BuildUi, and it uses a fixed accessible name.
         /// </summary>
-        void AddRow2(TableLayoutPanel t, string label, Control c, int row)
+        void AddNoteRow(TableLayoutPanel t, string label, Control c, int row)
         {
             Label lbl = new Label { Text = label, AutoSize = true, Anchor = AnchorStyles.Top | AnchorStyles.Left, Margin = new Padding(3, 6, 3, 3) };
             c.Anchor = AnchorStyles.Left | AnchorStyles.Right;
@@ -776,7 +776,7 @@ namespace LorviRia
             log.AppendText(DateTime.Now.ToString("HH:mm:ss") + "  " + s + Environment.NewLine);
         }
 
-        void Info2(string s) { MessageBox.Show(this, s, "LorviRia", MessageBoxButtons.OK, MessageBoxIcon.Information); }
+        void Inform(string s) { MessageBox.Show(this, s, "LorviRia", MessageBoxButtons.OK, MessageBoxIcon.Information); }
         void Warn(string s) { MessageBox.Show(this, s, "LorviRia", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
         /// <summary>
         /// The default button is No, so an accidental Enter never confirms a copy, a removal or a
@@ -1367,7 +1367,7 @@ namespace LorviRia
             foreach (string s in skipped) Log("Übersprungen: " + s);
             if (files.Count == 0)
             {
-                Info2("Es wurden keine unterstützten Dateien gefunden.\n\nUnterstützt: JPG, PNG, BMP, TIF, GIF und PDF.");
+                Inform("Es wurden keine unterstützten Dateien gefunden.\n\nUnterstützt: JPG, PNG, BMP, TIF, GIF und PDF.");
                 return;
             }
             // More than 200 files needs confirmation, because each receipt takes several seconds
@@ -1456,7 +1456,7 @@ namespace LorviRia
             // Without OCR the run still records files, but with no values. The dialog explains the
             // empty fields.
             if (!ocr.Available && added > 0)
-                Info2("Die Texterkennung ist nicht verfügbar, die Belege wurden ohne erkannte Werte erfasst.\n\n" + ocr.Status);
+                Inform("Die Texterkennung ist nicht verfügbar, die Belege wurden ohne erkannte Werte erfasst.\n\n" + ocr.Status);
         }
 
         bool ApplyIfDirtySafe()
@@ -1656,7 +1656,7 @@ namespace LorviRia
             var preview = Csv.Select(reg.Items, opts);
             if (preview.Count == 0)
             {
-                Info2("Mit diesen Einstellungen ist kein Beleg ausgewählt.");
+                Inform("Mit diesen Einstellungen ist kein Beleg ausgewählt.");
                 return;
             }
             using (SaveFileDialog dlg = new SaveFileDialog
@@ -1744,7 +1744,7 @@ namespace LorviRia
             {
                 // A folder that does not exist yet is only created by an import or a store, so
                 // Explorer is not opened on a missing path.
-                if (!Directory.Exists(root)) { Info2("Der Ablageordner existiert noch nicht. Er wird angelegt, sobald Sie Belege einlesen."); return; }
+                if (!Directory.Exists(root)) { Inform("Der Ablageordner existiert noch nicht. Er wird angelegt, sobald Sie Belege einlesen."); return; }
                 System.Diagnostics.Process.Start("explorer.exe", "\"" + root + "\"");
             }
             catch (Exception e) { Warn(e.Message); }
